@@ -10,6 +10,8 @@ namespace AffinityGrid.Core
       /// </summary>
       None,
       Error,
-      Debug
+      Info,
+      Debug,
+      Detail
    }
 }

@@ -694,9 +694,9 @@ namespace AffinityGrid.Core
                         this.Settings.Callback.WorkToReassign(workList);
                     };
 
-                // BeginInvoke runs the notifier on a thread-pool thread, so the one-second sleep
-                // and the callback do not block the caller's lock-free path.
-                notifier.BeginInvoke(null, null);
+                // The notifier runs on a thread-pool thread, so the one-second sleep and the
+                // callback do not block the caller's lock-free path.
+                ThreadPool.QueueUserWorkItem(_ => notifier());
             }
         }
 
