@@ -109,10 +109,10 @@ namespace AffinityGrid.Core
             return string.Format(format, MSG_HEADER_STOP_ALL_WORK, DELIMITER);
         }
 
-        internal static string CreateRebindMessage(string instanceId)
+        internal static string CreateRebindMessage(string workerId, string instanceId)
         {
-            string format = "{0}{1}{2}";
-            return string.Format(format, MSG_HEADER_REBIND, DELIMITER, instanceId);
+            string format = "{0}{1}{2}{3}{4}";
+            return string.Format(format, MSG_HEADER_REBIND, DELIMITER, workerId, DELIMITER, instanceId);
         }
 
         internal static string CreateReboundMessage(string workerId, string instanceId)

@@ -553,8 +553,7 @@ namespace AffinityGrid.Core
                     out wi , out instanceId );
 
                 // Only a confirm answering this instance's own request promotes the worker;
-                // AddWorker takes the proxy out of the unconfirmed list, so a worker that never
-                // sent "worker" is stored with a null proxy.
+                // AddWorker creates the proxy of a worker that never sent "worker".
                 if (instanceId == _instanceId)
                 {
                     AddWorker(wi);
@@ -622,7 +621,7 @@ namespace AffinityGrid.Core
              // sent to a deleted queue.
              if (q.DoesQueueExist())
              {
-                 string msg = Utility.CreateRebindMessage(_instanceId);
+                 string msg = Utility.CreateRebindMessage(workerId, _instanceId);
                  Message qMessage = new Message(msg);
                  q.PutMessage(qMessage);
              }
@@ -649,6 +648,7 @@ namespace AffinityGrid.Core
                 if (!_workers.ContainsKey(id))
                 {
                     _counters.WorkersAdded++;
+                    worker = worker ?? new WorkerProxy(id, this);
                     _workers[id] = worker;
                     Settings.DistributionStrategy.WorkerAdded(worker);
                 }
