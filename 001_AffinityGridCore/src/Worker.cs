@@ -90,6 +90,7 @@ namespace AffinityGrid.Core
 
         public virtual void Stop()
         {
+            _pingTimer.Stop();
             if (_receiveQueue != null)
             {
                 _receiveQueue.StopReceiving();

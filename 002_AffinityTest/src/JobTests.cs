@@ -66,6 +66,30 @@ namespace AffinityTest
             second.Stop();
             worker.Stop();
         }
+
+        [TestMethod]
+        public void StoppedWorkerWorkIsHandedBack()
+        {
+            string group = NewGroup("stopped");
+            var reassigned = new BlockingCollection<string>();
+            var settings = FastSettings(group);
+            settings.ReconfirmInterval = 2000;
+            settings.Callback = new DispatcherCallback(types => types.ForEach(reassigned.Add));
+            var gotWork = new ManualResetEvent(false);
+            var worker = new PingingWorker(group, (type, data) => gotWork.Set(), null, null, null);
+            worker.Start();
+            var dispatcher = new WorkDispatcher(settings);
+            dispatcher.Start();
+
+            dispatcher.DispatchWork("held", "data");
+            Assert.IsTrue(gotWork.WaitOne(20000), "work not received");
+            worker.Stop();
+
+            string workType;
+            Assert.IsTrue(reassigned.TryTake(out workType, 20000), "stopped worker's work not handed back");
+            Assert.AreEqual("held", workType);
+            dispatcher.Stop();
+        }
     }
 
     /// <summary>
