@@ -7,8 +7,8 @@ using System.Linq;
 namespace AffinityGrid.Core
 {
     /// <summary>
-    /// Base for the dispatcher's assignment policy. Clone is shallow, so a clone shares the worker
-    /// list and the work-type map with the original; mutating one mutates both.
+    /// Base for the dispatcher's assignment policy. Clone is shallow here; a strategy that keeps
+    /// state overrides it, so a clone gets its own copy of that state.
     /// </summary>
     public abstract class WorkDistributionStrategy : ICloneable
     {
@@ -18,7 +18,7 @@ namespace AffinityGrid.Core
         public abstract IEnumerable<IWorkerProxy> StopWork(string workType);
         public abstract void ForEachWorkTypeDo(Action<string, IWorkerProxy> dlg);
 
-        public object Clone()
+        public virtual object Clone()
         {
             return MemberwiseClone();
         }
@@ -38,6 +38,17 @@ namespace AffinityGrid.Core
         private List<IWorkerProxy> _workers = new List<IWorkerProxy>();
         private int _workerIndex = -1;
         private Dictionary<string, IWorkerProxy> _workDistribution = new Dictionary<string, IWorkerProxy>();
+
+        public override object Clone()
+        {
+            lock (this)
+            {
+                var clone = (BasicAffinityRoundRobin)base.Clone();
+                clone._workers = new List<IWorkerProxy>(_workers);
+                clone._workDistribution = new Dictionary<string, IWorkerProxy>(_workDistribution);
+                return clone;
+            }
+        }
 
         public override void WorkerAdded(IWorkerProxy worker)
         {
