@@ -3,6 +3,7 @@ namespace AffinityTest
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Threading;
     using AffinityGrid.Core;
     using Microsoft.Samples.ServiceHosting.StorageClient;
@@ -31,10 +32,109 @@ namespace AffinityTest
                 DispatchQueuePollInterval = 200,
                 WorkerQueuePollIntervalDuringStartup = 200,
                 PostStartupWorkerQueuePollInterval = 200,
-                OneTimeDelayBeforeDispatchQueueReadMS = 3000,
+                OneTimeDelayBeforeDispatchQueueReadMS = 4000,
                 ReconfirmInterval = 600000,
                 ReconfirmWaitMS = 1000
             };
+        }
+
+        static List<string> Take(BlockingCollection<string> events, int count)
+        {
+            var taken = new List<string>();
+            string item;
+            while (taken.Count < count && events.TryTake(out item, 20000))
+            {
+                taken.Add(item);
+            }
+            return taken;
+        }
+
+        static void Produce(string group, string message)
+        {
+            QueueStorage.Create(Storage).GetQueue(Utility.DispatcherQueueName(group)).PutMessage(new Message(message));
+        }
+
+        [TestMethod]
+        public void BroadcastReachesEveryWorker()
+        {
+            string group = NewGroup("broadcast");
+            var heard = new BlockingCollection<string>();
+            var w1 = new JobWorker(group, null, null, null, data => heard.Add("w1 " + data));
+            var w2 = new JobWorker(group, null, null, null, data => heard.Add("w2 " + data));
+            w1.Start();
+            w2.Start();
+            var dispatcher = new WorkDispatcher(FastSettings(group));
+            dispatcher.Start();
+
+            dispatcher.Broadcast("hello");
+            CollectionAssert.AreEquivalent(new[] { "w1 hello", "w2 hello" }, Take(heard, 2));
+
+            dispatcher.Stop();
+            w1.Stop();
+            w2.Stop();
+        }
+
+        [TestMethod]
+        public void StopMessageReachesOnlyTheHolderOfTheType()
+        {
+            string group = NewGroup("stop");
+            var events = new BlockingCollection<string>();
+            var w1 = new JobWorker(group, (type, data) => events.Add("w1 work " + type),
+                type => events.Add("w1 stop " + type), null, null);
+            var w2 = new JobWorker(group, (type, data) => events.Add("w2 work " + type),
+                type => events.Add("w2 stop " + type), null, null);
+            w1.Start();
+            w2.Start();
+            var dispatcher = new WorkDispatcher(FastSettings(group));
+            dispatcher.Start();
+            dispatcher.DispatchWork("a", "data");
+            dispatcher.DispatchWork("b", "data");
+            string holder = Take(events, 2).Single(e => e.EndsWith(" work a")).Substring(0, 2);
+
+            Produce(group, Utility.CreateStopWorkMessage("a"));
+            CollectionAssert.AreEqual(new[] { holder + " stop a" }, Take(events, 1));
+            string extra;
+            Assert.IsFalse(events.TryTake(out extra, 3000), "unexpected " + extra);
+
+            dispatcher.Stop();
+            w1.Stop();
+            w2.Stop();
+        }
+
+        [TestMethod]
+        public void DiagnosticsPublishCountersAssignmentsAndWorkers()
+        {
+            string group = NewGroup("diag");
+            var gotWork = new ManualResetEvent(false);
+            var worker = new JobWorker(group, (type, data) => gotWork.Set(), null, null, null);
+            worker.Start();
+            var dispatcher = new WorkDispatcher(FastSettings(group));
+            dispatcher.Start();
+            dispatcher.DispatchWork("d1", "data");
+            Assert.IsTrue(gotWork.WaitOne(20000), "work not received");
+
+            Produce(group, Utility.CreateDiagnosticsMessage());
+            var published = new BlockingCollection<string>();
+            var diagnostics = QueueStorage.Create(Storage).GetQueue(group + "-diagnostics");
+            diagnostics.PollInterval = 100;
+            diagnostics.MessageReceived += (sender, e) =>
+            {
+                diagnostics.DeleteMessage(e.Message);
+                published.Add(e.Message.ContentAsString());
+            };
+            diagnostics.StartReceiving();
+            var expected = new[] { "WorkDispatched=1", "Worker:Id=" + worker.Id + ";WorkType=d1", "Diagnostics from " + worker.Id };
+            var seen = new HashSet<string>();
+            string line;
+            while (!expected.All(seen.Contains) && published.TryTake(out line, 20000))
+            {
+                seen.Add(line);
+            }
+            diagnostics.StopReceiving();
+            CollectionAssert.IsSubsetOf(expected, seen.ToList());
+
+            dispatcher.Stop();
+            worker.Stop();
         }
 
         [TestMethod]
@@ -43,7 +143,7 @@ namespace AffinityTest
             string group = NewGroup("rebind");
             var work = new BlockingCollection<string>();
             var stoppedAll = new ManualResetEvent(false);
-            var worker = new PingingWorker(group, (type, data) => work.Add(data), null,
+            var worker = new JobWorker(group, (type, data) => work.Add(data), null,
                 () => stoppedAll.Set(), null);
             worker.Start();
 
@@ -76,7 +176,7 @@ namespace AffinityTest
             settings.ReconfirmInterval = 2000;
             settings.Callback = new DispatcherCallback(types => types.ForEach(reassigned.Add));
             var gotWork = new ManualResetEvent(false);
-            var worker = new PingingWorker(group, (type, data) => gotWork.Set(), null, null, null);
+            var worker = new JobWorker(group, (type, data) => gotWork.Set(), null, null, null);
             worker.Start();
             var dispatcher = new WorkDispatcher(settings);
             dispatcher.Start();
@@ -93,16 +193,22 @@ namespace AffinityTest
     }
 
     /// <summary>
-    /// Pings twice a second, so a dispatcher hears from it between reconfirms.
+    /// Pings twice a second, so a dispatcher hears from it between reconfirms, and publishes its
+    /// id as its diagnostics.
     /// </summary>
-    public class PingingWorker : TestWorker
+    public class JobWorker : TestWorker
     {
-        public PingingWorker(string group, Action<string, string> doWorkAction, Action<string> stopWorkAction,
+        public JobWorker(string group, Action<string, string> doWorkAction, Action<string> stopWorkAction,
             Action stopAllWorkAction, Action<string> doBroadcastAction)
             : base(group, AffinityGridTests.DevStorage, doWorkAction, stopWorkAction, stopAllWorkAction, doBroadcastAction)
         {
         }
 
         protected override int PingInterval { get { return 500; } }
+
+        protected override void PublishDiagnostics()
+        {
+            WriteDiagnostic("Diagnostics from " + Id);
+        }
     }
 }
