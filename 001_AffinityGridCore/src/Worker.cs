@@ -28,6 +28,7 @@ namespace AffinityGrid.Core
         MessageQueue _diagnosticsQueue;
 
         Timer _pingTimer;
+        bool _stopped;
         string _dispatcherInstanceId;
 
         protected abstract void StopWork(string workType);
@@ -56,7 +57,11 @@ namespace AffinityGrid.Core
             InitStorage();
             StartReceiveQueue();
             NotifyDispatcher(Utility.CreateWorkerNotification(this.Id));
-            _pingTimer.Start();
+            lock (_pingTimer)
+            {
+                _stopped = false;
+                _pingTimer.Start();
+            }
         }
 
         protected virtual void StartReceiveQueue()
@@ -90,7 +95,12 @@ namespace AffinityGrid.Core
 
         public virtual void Stop()
         {
-            _pingTimer.Stop();
+            // Under the lock, so a tick running now does not restart the timer after it.
+            lock (_pingTimer)
+            {
+                _stopped = true;
+                _pingTimer.Stop();
+            }
             if (_receiveQueue != null)
             {
                 _receiveQueue.StopReceiving();
@@ -110,8 +120,14 @@ namespace AffinityGrid.Core
             }
             finally
             {
-                // Restarted in finally so a failed ping does not end pinging.
-                _pingTimer.Start();
+                // Restarted in finally so a failed ping does not end pinging, unless Stop was called.
+                lock (_pingTimer)
+                {
+                    if (!_stopped)
+                    {
+                        _pingTimer.Start();
+                    }
+                }
             }
         }
 
