@@ -53,12 +53,31 @@ namespace Microsoft.Samples.ServiceHosting.StorageClient
     public class QueueStorage
     {
         StorageAccountInfo _account;
+        RetryPolicy _retryPolicy;
+        QueueServiceClient _client;
 
-        public RetryPolicy RetryPolicy { get; set; }
+        /// <summary>
+        /// Setting it builds the client that all later calls through this storage and its queues use.
+        /// </summary>
+        public RetryPolicy RetryPolicy
+        {
+            get { return _retryPolicy; }
+            set
+            {
+                // The retries are the client's own, set from this policy.
+                var options = new QueueClientOptions();
+                options.Retry.Mode = RetryMode.Fixed;
+                options.Retry.MaxRetries = value == null ? 0 : value.Count;
+                options.Retry.Delay = value == null ? TimeSpan.Zero : value.Interval;
+                _client = new QueueServiceClient(_account.QueueServiceUri, _account.Credential, options);
+                _retryPolicy = value;
+            }
+        }
 
         QueueStorage(StorageAccountInfo account)
         {
             _account = account;
+            RetryPolicy = null;
         }
 
         public static QueueStorage Create(StorageAccountInfo account)
@@ -68,12 +87,7 @@ namespace Microsoft.Samples.ServiceHosting.StorageClient
 
         internal QueueServiceClient Client()
         {
-            // The retries are the client's own, set from the policy in force at the call.
-            var options = new QueueClientOptions();
-            options.Retry.Mode = RetryMode.Fixed;
-            options.Retry.MaxRetries = RetryPolicy == null ? 0 : RetryPolicy.Count;
-            options.Retry.Delay = RetryPolicy == null ? TimeSpan.Zero : RetryPolicy.Interval;
-            return new QueueServiceClient(_account.QueueServiceUri, _account.Credential, options);
+            return _client;
         }
 
         public IEnumerable<MessageQueue> ListQueues(string prefix)
