@@ -92,6 +92,13 @@ namespace AffinityTest
             bool rec2 = e2.WaitOne(30 * 1000);
             bool rec3 = e3.WaitOne(30 * 1000);
 
+            // The dispatcher is stopped before the workers so no further work is handed to a
+            // stopping worker. All stop before the check, so a failed check leaves none polling.
+            dispatcher.Stop();
+            w1.Stop();
+            w2.Stop();
+            w3.Stop();
+
             // Passes only if every worker got at least one message, which is how turn-by-turn
             // distribution across three workers is detected.
             if (rec1 && rec2 && rec3)
@@ -102,13 +109,6 @@ namespace AffinityTest
             {
                 Assert.Fail("Round robin work distribution did not appear to work");
             }
-
-            // The dispatcher is stopped before the workers so no further work is handed to a
-            // stopping worker.
-            dispatcher.Stop();
-            w1.Stop();
-            w2.Stop();
-            w3.Stop();
 
             CleanupGroup(group);
 
@@ -175,6 +175,8 @@ namespace AffinityTest
             dispatcher.DispatchWork("type1", "some data");
 
             bool rec1 = workDone.WaitOne(40 * 1000);
+            dispatcher.Stop();
+            worker.Stop();
             if (!rec1) { Assert.Fail("Worker message not processed in time"); }
 
             // The old worker's queue must be gone once the reconfirm cycle has completed.
@@ -182,9 +184,6 @@ namespace AffinityTest
             {
                 Assert.Fail(string.Format("Old work queue with Id {0} not deleted", extraWorker.MyQueue.Name));
             }
-
-            dispatcher.Stop();
-            worker.Stop();
 
             CleanupGroup(group);
         }
@@ -236,11 +235,11 @@ namespace AffinityTest
 
             string data1 = "data1";
             dispatcher.DispatchWork("workType1", data1);
-            // The result of this wait is not checked; the test goes on even if the first worker
-            // never received the work.
-            workerSig.WaitOne(storageActionDelay + 5000);
+            // The work is first read one dispatch poll (5000 ms) after the start delay, and the
+            // worker polls every second. A timeout leaves workType1Data null, so the check fails.
+            workerSig.WaitOne(storageActionDelay + 10000);
 
-            Assert.AreEqual(data1, "data1");
+            Assert.AreEqual(data1, workType1Data);
 
             // Stop worker, queue remains
             w1.Stop();
@@ -257,13 +256,12 @@ namespace AffinityTest
             // reconfirm block, get base and reconfirm list, and call callback
             // and distribute work using round robin
             workerSig.WaitOne(60 * 1000);
+            w2.Stop();
+            dispatcher.Stop();
 
             // The second worker's callback overwrites data1, so "data2" here means the stopped
             // worker's work was handed to the new worker.
             Assert.AreEqual(data1, "data2");
-
-            w2.Stop();
-            dispatcher.Stop();
 
             CleanupGroup(group);
 
