@@ -451,7 +451,7 @@ namespace AffinityGrid.Core
             string parts;
 
             string h = Utility.ParseHeader(inputMessageString, out parts);
-            if (h == "work")
+            if (h == Utility.MSG_HEADER_WORK)
             {
                 // Work from producer
                 _counters.WorkReceived++;
@@ -478,7 +478,7 @@ namespace AffinityGrid.Core
                     _receiveQueue.DeleteMessage(message);
                 }
             }
-            else if (h == "stop")
+            else if (h == Utility.MSG_HEADER_STOP_WORK)
             {
                 _counters.StopReceived++;
                 // _counters.StopSent is incremented below
@@ -495,7 +495,7 @@ namespace AffinityGrid.Core
                     }
                 }
             }
-            else if (h == "broadcast")
+            else if (h == Utility.MSG_HEADER_BROADCAST)
             {
                 _counters.BroadcastReceived++;
                 _receiveQueue.DeleteMessage(message);
@@ -510,7 +510,7 @@ namespace AffinityGrid.Core
                     }
                 }
             }
-            else if (h == "diagnostics")
+            else if (h == Utility.MSG_HEADER_DIAGNOSTICS)
             {
                 _receiveQueue.DeleteMessage(message);
                 _counters.DiagnosticsReceived++;
@@ -531,7 +531,7 @@ namespace AffinityGrid.Core
             string parts;
             string h = Utility.ParseHeader(msgString, out parts);
 
-            if (h == "worker")
+            if (h == Utility.MSG_HEADER_WORKER)
             {
                 var workerId = parts;
 
@@ -542,7 +542,7 @@ namespace AffinityGrid.Core
                 w.Dispatch(confirm);
                 _counters.ConfirmSent++;
             }
-            else if (h == "confirm")
+            else if (h == Utility.MSG_HEADER_CONFIRM_WORKER)
             {
                 // Worker has responded to our confirmation request
                 string wi;
@@ -563,7 +563,7 @@ namespace AffinityGrid.Core
                     TryRebindWorker(wi);
                 }
             }
-            else if (h == "rebound")
+            else if (h == Utility.MSG_HEADER_REBOUND)
             {
 
                 // This instance stole the worker from
@@ -582,7 +582,7 @@ namespace AffinityGrid.Core
                     AddWorker(wi );
                 }
             }
-            else if (h == "workerping")
+            else if (h == Utility.MSG_HEADER_WORKER_PING)
             {
                 // Worker reports progress
                 // We have to ensure that this worker is "Bound"
