@@ -123,36 +123,36 @@ namespace AffinityGrid.Core
 
         internal static string ParseHeader(string msgString, out string dataString)
         {
-            string h = null;
+            string header = null;
             dataString = null;
 
             var idx = msgString.IndexOf(DELIMITER);
             if (idx > 0)
             {
-                h = msgString.Substring(0, idx);
+                header = msgString.Substring(0, idx);
                 dataString = msgString.Substring(idx + 1);
             }
             else
             {
                 throw new Exception("Unable to parse message");
             }
-            return h;
+            return header;
         }
 
         internal static string GetWorkType(string msgString)
         {
-            string t = null;
+            string workType = null;
 
             var idx = msgString.IndexOf(DELIMITER);
             if (idx >= 0)
             {
-                t = msgString.Substring(0, idx);
+                workType = msgString.Substring(0, idx);
             }
             else
             {
                 throw new Exception("Unable to parse Work message");
             }
-            return t;
+            return workType;
         }
 
         internal static void ParseWorkMessage(string msgString, out string type, out string data)

@@ -13,7 +13,7 @@ namespace AffinityGrid.Core
         QueueStorage _queueStorage; 
         MessageQueue _receiveQueue;
         MessageQueue _workerReceiveQueue;
-        MessageQueue _diagnoticsQueue;
+        MessageQueue _diagnosticsQueue;
         BackgroundWorker _reconfirmationWorker;
         BackgroundWorker _cleanupWorker;
         System.Timers.Timer _reconfirmTimer;
@@ -359,8 +359,8 @@ namespace AffinityGrid.Core
             _receiveQueue.PollInterval = Settings.DispatchQueuePollInterval;
             _receiveQueue.MessageReceived += new MessageReceivedEventHandler(WorkReceived);
 
-            _diagnoticsQueue = qs.GetQueue(Utility.DiagnosticsQueueName(Group));
-            _diagnoticsQueue.CreateQueue();
+            _diagnosticsQueue = qs.GetQueue(Utility.DiagnosticsQueueName(Group));
+            _diagnosticsQueue.CreateQueue();
 
             InitWorkerQueue(Settings.WorkerQueuePollIntervalDuringStartup);
 
@@ -448,15 +448,15 @@ namespace AffinityGrid.Core
         {
             var inputMessageString = message.ContentAsString();
             Utility.Log(TraceLevel.Debug, () => "Work Message " + inputMessageString);
-            string parts;
+            string data;
 
-            string h = Utility.ParseHeader(inputMessageString, out parts);
-            if (h == Utility.MSG_HEADER_WORK)
+            string header = Utility.ParseHeader(inputMessageString, out data);
+            if (header == Utility.MSG_HEADER_WORK)
             {
                 // Work from producer
                 _counters.WorkReceived++;
                 bool workDispatched = false;
-                var workType = Utility.GetWorkType(parts);
+                var workType = Utility.GetWorkType(data);
                 var w = Settings.DistributionStrategy.FindNext(workType);
                 if (w != null)
                 {
@@ -478,13 +478,13 @@ namespace AffinityGrid.Core
                     _receiveQueue.DeleteMessage(message);
                 }
             }
-            else if (h == Utility.MSG_HEADER_STOP_WORK)
+            else if (header == Utility.MSG_HEADER_STOP_WORK)
             {
                 _counters.StopReceived++;
                 // _counters.StopSent is incremented below
                 // Worker has asked us to stop collecting work
                 _receiveQueue.DeleteMessage(message);
-                var workType = Utility.GetWorkType(parts);
+                var workType = Utility.GetWorkType(data);
                 var workers = Settings.DistributionStrategy.StopWork(workType);
                 if (workers != null)
                 {
@@ -495,7 +495,7 @@ namespace AffinityGrid.Core
                     }
                 }
             }
-            else if (h == Utility.MSG_HEADER_BROADCAST)
+            else if (header == Utility.MSG_HEADER_BROADCAST)
             {
                 _counters.BroadcastReceived++;
                 _receiveQueue.DeleteMessage(message);
@@ -510,7 +510,7 @@ namespace AffinityGrid.Core
                     }
                 }
             }
-            else if (h == Utility.MSG_HEADER_DIAGNOSTICS)
+            else if (header == Utility.MSG_HEADER_DIAGNOSTICS)
             {
                 _receiveQueue.DeleteMessage(message);
                 _counters.DiagnosticsReceived++;
@@ -528,12 +528,12 @@ namespace AffinityGrid.Core
 
 
             Utility.Log(TraceLevel.Debug, () => "WorkerMessageReceived " + msgString);
-            string parts;
-            string h = Utility.ParseHeader(msgString, out parts);
+            string data;
+            string header = Utility.ParseHeader(msgString, out data);
 
-            if (h == Utility.MSG_HEADER_WORKER)
+            if (header == Utility.MSG_HEADER_WORKER)
             {
-                var workerId = parts;
+                var workerId = data;
 
                 // Worker is reporting for duty
                 IWorkerProxy w = AddUnconfirmedWorker(workerId);
@@ -542,55 +542,55 @@ namespace AffinityGrid.Core
                 w.Dispatch(confirm);
                 _counters.ConfirmSent++;
             }
-            else if (h == Utility.MSG_HEADER_CONFIRM_WORKER)
+            else if (header == Utility.MSG_HEADER_CONFIRM_WORKER)
             {
                 // Worker has responded to our confirmation request
-                string wi;
+                string workerId;
                 string instanceId = null;
 
                 _counters.ConfirmReceived++;
-                Utility.ParseWorkerAndInstanceId (parts, 
-                    out wi , out instanceId );
+                Utility.ParseWorkerAndInstanceId (data, 
+                    out workerId , out instanceId );
 
                 // Only a confirm answering this instance's own request promotes the worker;
                 // AddWorker creates the proxy of a worker that never sent "worker".
                 if (instanceId == _instanceId)
                 {
-                    AddWorker(wi);
+                    AddWorker(workerId);
                 }
                 else
                 {
-                    TryRebindWorker(wi);
+                    TryRebindWorker(workerId);
                 }
             }
-            else if (h == Utility.MSG_HEADER_REBOUND)
+            else if (header == Utility.MSG_HEADER_REBOUND)
             {
 
                 // This instance stole the worker from
                 // another dispatcher
-                string wi;
+                string workerId;
                 string instanceId = null;
-                Utility.ParseWorkerAndInstanceId(parts,
-                    out wi, out instanceId);
+                Utility.ParseWorkerAndInstanceId(data,
+                    out workerId, out instanceId);
 
                 if (instanceId == _instanceId)
                 {
                     // Rebinding the worker
                     // First ensure the worker worker has been taken out
                     // of the list
-                    RemoveWorker( wi);
-                    AddWorker(wi );
+                    RemoveWorker( workerId);
+                    AddWorker(workerId );
                 }
             }
-            else if (h == Utility.MSG_HEADER_WORKER_PING)
+            else if (header == Utility.MSG_HEADER_WORKER_PING)
             {
                 // Worker reports progress
                 // We have to ensure that this worker is "Bound"
                 // to this instance only
-                string wi;
+                string workerId;
                 string instanceId = null;
-                Utility.ParseWorkerAndInstanceId(parts,
-                    out wi, out instanceId);
+                Utility.ParseWorkerAndInstanceId(data,
+                    out workerId, out instanceId);
 
                 // A ping carrying another instance id means this worker is now bound to a
                 // different dispatcher.
@@ -599,15 +599,15 @@ namespace AffinityGrid.Core
 
                     // Someone else has taken control over this worker 
                     // Remove it from our list and wish it luck
-                    RemoveWorker(wi);
+                    RemoveWorker(workerId);
                     // Tell the worker to rebind
-                    TryRebindWorker(wi);
+                    TryRebindWorker(workerId);
                 }
                 else
                 {
                     // A ping from a bound worker is a no-op, because AddWorker skips ids that are
                     // already in _workers.
-                    AddWorker(wi);
+                    AddWorker(workerId);
                 }
             }
         }
@@ -730,7 +730,7 @@ namespace AffinityGrid.Core
             {
                 string msgString = string.Format("{0}={1}", name, val);
                 Message qMessage = new Message(msgString);
-                bool r = this._diagnoticsQueue.PutMessage(qMessage);
+                bool r = this._diagnosticsQueue.PutMessage(qMessage);
             });
 
             Settings.DistributionStrategy.ForEachWorkTypeDo((workType, workerProx) =>
@@ -739,7 +739,7 @@ namespace AffinityGrid.Core
                         workerProx.Id,
                         workType);
                     Message qMessage = new Message(msgString);
-                    bool r = this._diagnoticsQueue.PutMessage(qMessage);
+                    bool r = this._diagnosticsQueue.PutMessage(qMessage);
                 });
 
             var diagnosticsMessage = Utility.CreateDiagnosticsMessage();
