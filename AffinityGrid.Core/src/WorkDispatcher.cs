@@ -109,8 +109,7 @@ namespace AffinityGrid.Core
         {
             _queueStorage.RetryPolicy = Utility.RetryPolicy;
             string prefix = Utility.WorkerQueuePrefix (Group);
-            var l = _queueStorage.ListQueues(prefix);
-            var wqueues = l.Select(s => s.Name);
+            var wqueues = _queueStorage.ListQueues(prefix).Select(s => s.Name);
 
             foreach (var wqueue in wqueues)
             {
@@ -223,8 +222,7 @@ namespace AffinityGrid.Core
             // Get all the worker  queues 
             _queueStorage.RetryPolicy = Utility.RetryPolicy;
             string prefix = Utility.WorkerQueuePrefix(Group);
-            var l = _queueStorage.ListQueues(prefix);
-            var wqueues = l.Select(s => s.Name);
+            var wqueues = _queueStorage.ListQueues(prefix).Select(s => s.Name);
             IList<IWorkerProxy> liveWorkers;
             
             lock (_workers)
@@ -349,17 +347,16 @@ namespace AffinityGrid.Core
 
         void InitStorage()
         {
-            QueueStorage qs = _queueStorage;
-            qs.RetryPolicy = Utility.RetryPolicy;
+            _queueStorage.RetryPolicy = Utility.RetryPolicy;
 
             string qname = Utility.DispatcherQueueName(Group);
-            _receiveQueue = qs.GetQueue(qname);
+            _receiveQueue = _queueStorage.GetQueue(qname);
 
             _receiveQueue.CreateQueue();
             _receiveQueue.PollInterval = Settings.DispatchQueuePollInterval;
             _receiveQueue.MessageReceived += new MessageReceivedEventHandler(WorkReceived);
 
-            _diagnosticsQueue = qs.GetQueue(Utility.DiagnosticsQueueName(Group));
+            _diagnosticsQueue = _queueStorage.GetQueue(Utility.DiagnosticsQueueName(Group));
             _diagnosticsQueue.CreateQueue();
 
             InitWorkerQueue(Settings.WorkerQueuePollIntervalDuringStartup);
@@ -383,11 +380,10 @@ namespace AffinityGrid.Core
 
         private void InitWorkerQueue(int pollInterval)
         {
-            QueueStorage qs = _queueStorage;
-            qs.RetryPolicy = Utility.RetryPolicy;
+            _queueStorage.RetryPolicy = Utility.RetryPolicy;
 
             string wqname = Utility.DispatcherWorkerQueueName( Settings.Group );
-            _workerReceiveQueue = qs.GetQueue(wqname);
+            _workerReceiveQueue = _queueStorage.GetQueue(wqname);
             _workerReceiveQueue.CreateQueue();
 
             _workerReceiveQueue.PollInterval = pollInterval;
@@ -730,7 +726,7 @@ namespace AffinityGrid.Core
             {
                 string msgString = string.Format("{0}={1}", name, val);
                 Message qMessage = new Message(msgString);
-                bool r = this._diagnosticsQueue.PutMessage(qMessage);
+                this._diagnosticsQueue.PutMessage(qMessage);
             });
 
             Settings.DistributionStrategy.ForEachWorkTypeDo((workType, workerProx) =>
@@ -739,7 +735,7 @@ namespace AffinityGrid.Core
                         workerProx.Id,
                         workType);
                     Message qMessage = new Message(msgString);
-                    bool r = this._diagnosticsQueue.PutMessage(qMessage);
+                    this._diagnosticsQueue.PutMessage(qMessage);
                 });
 
             var diagnosticsMessage = Utility.CreateDiagnosticsMessage();

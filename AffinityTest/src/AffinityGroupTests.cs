@@ -121,9 +121,8 @@ namespace AffinityTest
         {
             get
             {
-                StorageAccountInfo d = new StorageAccountInfo(new Uri("http://127.0.0.1:10001/"), true,
+                return new StorageAccountInfo(new Uri("http://127.0.0.1:10001/"), true,
                         "devstoreaccount1", "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==");
-                return d;
             }
         }
 
